@@ -49,13 +49,13 @@ namespace RenvaVik
 
             _harmony = new Harmony(PluginGuid);
 
-            PatchFejdMethod("SetServerToJoin", null, "SetServerToJoinPostfix", 0);
+            PatchFejdMethod("SetServerToJoin", null, "SetServerToJoinPostfix", Priority.Last);
             // These prefixes run first so the armed state is settled before other plugins'
             // prefixes on the same join or world-start method.
             PatchFejdMethod("JoinServer", "JoinServerPrefix", null, Priority.First);
             PatchFejdMethod("OnWorldStart", "OnWorldStartPrefix", null, Priority.First);
 
-            PatchPlayerMethod("OnSpawned", null, "PlayerOnSpawnedPostfix", 0);
+            PatchPlayerMethod("OnSpawned", null, "PlayerOnSpawnedPostfix", Priority.Last);
             PatchHudUpdateBlackScreen();
 
             Logger.LogInfo(PluginName + " v" + PluginVersion + " loaded.");
